@@ -388,9 +388,9 @@ public class Test2Coral : MonoBehaviour
 
         particleCount = 0;
 
-        // The int overload of Range excludes the upper bound, so this returns 0 to 3 and case 4 is
-        // never chosen.
-        int initScene = UnityEngine.Random.Range(0, 4);
+        // The int overload of Range excludes the upper bound, so this returns 0 to 4, one of the
+        // five cases below.
+        int initScene = UnityEngine.Random.Range(0, 5);
         switch (initScene)
         {
             case 0:

@@ -42,6 +42,38 @@ public class CoralJobsTests
         Assert.True(scene.coralPixels() > 0);
     }
 
+    [Theory]
+    [InlineData(0, new int[] { 516, 516 })]
+    [InlineData(1, new int[] { 472, 432, 552, 432, 512, 552 })]
+    [InlineData(2, new int[] { 612, 512, 518, 611, 413, 524, 494, 414 })]
+    [InlineData(3, new int[] { 341, 341, 682, 341 })]
+    [InlineData(4, new int[] { 0, 512, 1023, 512, 512, 0, 512, 1023 })]
+    public void Start_SeedsTheSceneThatRandomPicks(int initScene, int[] seededPixels)
+    {
+        int state = 0;
+        while (pickScene(state) != initScene)
+        {
+            ++state;
+        }
+        UnityEngine.Random.InitState(state);
+        CoralScene scene = new CoralScene();
+
+        for (int i = 0; i < seededPixels.Length; i += 2)
+        {
+            Assert.True(scene.baseTexture.GetPixel(seededPixels[i], seededPixels[i + 1]).a > 0.0f);
+        }
+        if (initScene == 4)
+        {
+            Assert.True(runUntil(scene, () => !scene.coral.acceptNewGrowth));
+        }
+    }
+
+    static int pickScene(int state)
+    {
+        UnityEngine.Random.InitState(state);
+        return UnityEngine.Random.Range(0, 5);
+    }
+
     [Fact]
     public void Growth_SticksWalkersToTheCoralUntilAnEndingCell()
     {
