@@ -774,14 +774,8 @@ public class Test2Coral : MonoBehaviour
                 {
                     int layer = summary + 1;
 
-                    int px = dla & mapSizeMask;
-                    int py = dla >> mapSizeBits;
-
                     addCoral(dla, (UInt16)layer);
                     pixUpdateCount++;
-
-                    px -= (mapSize >> 1);
-                    py -= (mapSize >> 1);
 
                     // The walker that stuck is replaced right away by a new one near the growth.
                     dla = newParticlePos(i);
