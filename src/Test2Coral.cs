@@ -270,9 +270,9 @@ public class Test2Coral : MonoBehaviour
                     {
                         ++palLevels[strenghtenInLayer];
                     }
-                    palette[palPos].r = ((float)palLevels[0]) / 255.0f;
-                    palette[palPos].g = ((float)palLevels[1]) / 255.0f;
-                    palette[palPos].b = ((float)palLevels[2]) / 255.0f;
+                    palette[palPos].r = palLevels[0] / 255.0f;
+                    palette[palPos].g = palLevels[1] / 255.0f;
+                    palette[palPos].b = palLevels[2] / 255.0f;
                     palette[palPos].a = 1.0f;
                     ++palPos;
                 }
@@ -584,7 +584,7 @@ public class Test2Coral : MonoBehaviour
 
         // Values above the palette size use the last entry, which is transparent, so such growth
         // is invisible but still blocks and attracts.
-        int palLUT = Mathf.Clamp((int)value, 0, DLA_PALETTE_LENGTH - 1);
+        int palLUT = Mathf.Clamp(value, 0, DLA_PALETTE_LENGTH - 1);
 
         int px = pos % mapSize;
         int py = pos / mapSize;
@@ -856,8 +856,8 @@ public class Test2Coral : MonoBehaviour
                 Vector3 position;
                 // Maps pixel 0..1023 onto rangeMin..rangeMax; with the defaults, pixel 512 lands
                 // at 0.
-                position.x = ((float)x) * range / mapSize + rangeMin;
-                position.y = ((float)y) * range / mapSize + rangeMin;
+                position.x = x * range / mapSize + rangeMin;
+                position.y = y * range / mapSize + rangeMin;
                 position.z = 0.0f;
                 particles[i].position = position;
 
