@@ -578,7 +578,7 @@ public class Test2Coral : MonoBehaviour
     /// </summary>
     void addCoral(int pos, UInt16 value)
     {
-        Color align = Color.clear;
+        Color transparent = Color.clear;
 
         coral[pos] = value;
 
@@ -593,9 +593,9 @@ public class Test2Coral : MonoBehaviour
 
         // The lerp toward clear by 1 - multiplier scales the whole colour, alpha included, by
         // layerMultipliers[0].
-        texture.SetPixel(px, py, Color.Lerp(pc, align, 1.0f - layerMultipliers[0]));
+        texture.SetPixel(px, py, Color.Lerp(pc, transparent, 1.0f - layerMultipliers[0]));
 
-        int prevSummary = 0;
+        int levelStart = 0;
         int upperx = px;
         int uppery = py;
         int uppersize = mapSize;
@@ -609,19 +609,19 @@ public class Test2Coral : MonoBehaviour
             uppersize = uppersize >> 1;
 
             // glowTextureColors holds all the levels back to back, 512², then 256², and so on.
-            // prevSummary is the start of the current level, and the level is updated before it is
+            // levelStart is the start of the current level, and the level is updated before it is
             // read.
-            int summary3b = prevSummary + (uppery * uppersize) + upperx;
+            int glowColorIndex = levelStart + (uppery * uppersize) + upperx;
 
-            Color32 lockc = glowTextureColors[summary3b];
+            Color32 keptColor = glowTextureColors[glowColorIndex];
             // The kept copy builds up the glow with an exponential blend. With factor 0.25 each
             // hit moves the texel a quarter of the way to the new colour.
-            Color32 c32 = Color32.Lerp(lockc, pc, glowLayerLerpFactors[glowTextureID]);
+            Color32 c32 = Color32.Lerp(keptColor, pc, glowLayerLerpFactors[glowTextureID]);
 
-            glowTexture.SetPixel(upperx, uppery, Color.Lerp(c32, align, 1.0f - layerMultipliers[glowTextureID + 1]));
-            glowTextureColors[summary3b] = c32;
+            glowTexture.SetPixel(upperx, uppery, Color.Lerp(c32, transparent, 1.0f - layerMultipliers[glowTextureID + 1]));
+            glowTextureColors[glowColorIndex] = c32;
 
-            prevSummary += (uppersize * uppersize);
+            levelStart += (uppersize * uppersize);
         }
 
         int optCellX = px >> optGridCellSizeBits;
@@ -649,30 +649,30 @@ public class Test2Coral : MonoBehaviour
                     continue;
                 }
 
-                int paintPox = paintY * optGridSize + paintX;
+                int paintPos = paintY * optGridSize + paintX;
 
                 // Growth reaching within one cell of an ending cell ends the run.
-                if (optGrid[paintPox] == OptGridContent.endingCondition)
+                if (optGrid[paintPos] == OptGridContent.endingCondition)
                 {
                     acceptNewGrowth = false;
                 }
                 else
                 {
-                    if (optGrid[paintPox] == OptGridContent.empty)
+                    if (optGrid[paintPos] == OptGridContent.empty)
                     {
-                        optGridColors[paintPox] = pc;
+                        optGridColors[paintPos] = pc;
                     }
                     else
                     {
-                        optGridColors[paintPox] = Color.Lerp(optGridColors[paintPox], pc, 0.1f);
+                        optGridColors[paintPos] = Color.Lerp(optGridColors[paintPos], pc, 0.1f);
                     }
 
                     // A cell joins the spawn set only the first time it is seen empty. Cells with
                     // growth were removed from it above.
-                    if (optGrid[paintPox] == OptGridContent.empty && !nearGrowthEmptyOptGridCells.ContainsKey(paintPox))
+                    if (optGrid[paintPos] == OptGridContent.empty && !nearGrowthEmptyOptGridCells.ContainsKey(paintPos))
                     {
-                        optGrid[paintPox] = OptGridContent.nearGrowth;
-                        nearGrowthEmptyOptGridCells.Add(paintPox, paintPox);
+                        optGrid[paintPos] = OptGridContent.nearGrowth;
+                        nearGrowthEmptyOptGridCells.Add(paintPos, paintPos);
                     }
                 }
             }
