@@ -210,7 +210,7 @@ public class Test2Coral : MonoBehaviour
 
         for (int i = 0; i < strideCount; ++i)
         {
-            int attemptsRange = 0;
+            int attempts = 0;
             int attemptsMax = 50;
             int addLayer;
 
@@ -218,10 +218,10 @@ public class Test2Coral : MonoBehaviour
             // loop finite when all three channels are at 255.
             do
             {
-                ++attemptsRange;
+                ++attempts;
                 addLayer = (int)rng.nextBits(16) % 3;
             }
-            while (palLevels[addLayer]== 255 && attemptsRange < attemptsMax);
+            while (palLevels[addLayer]== 255 && attempts < attemptsMax);
 
             palLevels[addLayer] += (DLA_PALETTE_STRIDE_LENGTH);
             if (palLevels[addLayer] > 255)
@@ -243,32 +243,32 @@ public class Test2Coral : MonoBehaviour
             }
             else
             {
-                int strideLayerDecrease = 0;
-                int strideAttempsInLayerMax = 20;
-                int strideLayerAttemptLoop;
+                int strideAttemptsInLayer = 0;
+                int strideAttemptsInLayerMax = 20;
+                int decreaseInLayer;
 
                 // Prefers a channel that still has level to fade. After 20 tries it takes whatever
                 // channel was last drawn.
                 do
                 {
-                    ++strideLayerDecrease;
-                    strideLayerAttemptLoop = (int)rng.nextBits(16) % 3;
+                    ++strideAttemptsInLayer;
+                    decreaseInLayer = (int)rng.nextBits(16) % 3;
                 }
-                while (palLevels[strideLayerAttemptLoop] == 0 && strideLayerDecrease < strideAttempsInLayerMax);
+                while (palLevels[decreaseInLayer] == 0 && strideAttemptsInLayer < strideAttemptsInLayerMax);
 
-                int strenghtenInLayer = (int)rng.nextBits(16) % 3;
+                int strengthenInLayer = (int)rng.nextBits(16) % 3;
 
                 for (int j = 0; j < DLA_PALETTE_STRIDE_LENGTH; ++j)
                 {
-                    if (--palLevels[strideLayerAttemptLoop] < 0)
+                    if (--palLevels[decreaseInLayer] < 0)
                     {
-                        palLevels[strideLayerAttemptLoop] = 0;
+                        palLevels[decreaseInLayer] = 0;
                     }
                     // From band 7 of 14 on, a second channel gains brightness while the first one
                     // fades.
-                    if (i >= DLA_PALETTE_STRIDES * 0.5f && strideLayerAttemptLoop != strenghtenInLayer && palLevels[strenghtenInLayer] < 255)
+                    if (i >= DLA_PALETTE_STRIDES * 0.5f && decreaseInLayer != strengthenInLayer && palLevels[strengthenInLayer] < 255)
                     {
-                        ++palLevels[strenghtenInLayer];
+                        ++palLevels[strengthenInLayer];
                     }
                     palette[palPos].r = palLevels[0] / 255.0f;
                     palette[palPos].g = palLevels[1] / 255.0f;
