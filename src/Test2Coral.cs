@@ -482,66 +482,67 @@ public class Test2Coral : MonoBehaviour
         int Dy = y2 - y1;
 
         int steps, k;
-        int Xinc, Yinc;
+        int kIncStraight, kIncDiagonal;
 
         if (Dx < 0) Dx = -Dx;
         if (Dy < 0) Dy = -Dy;
-        // In the shallow case x steps every pixel; y steps only when k is at least 0. In the steep
-        // case the roles swap.
+        // In the shallow case x steps every pixel; y steps only when k is at least 0, a diagonal
+        // step against a straight one. In the steep case the roles swap.
         if (Dx >= Dy)
         {
             steps = Dx + 1;
             k = (Dy << 1) - Dx;
-            Xinc = Dy << 1;
-            Yinc = (Dy - Dx) << 1;
+            kIncStraight = Dy << 1;
+            kIncDiagonal = (Dy - Dx) << 1;
 
-            int sgnInc1 = 1;
-            int sgnInc2 = 1;
-            // sgn2 is 0, so negating it changes nothing; only sgn3 carries the y direction.
-            int sgn2 = 0;
-            int sgn3 = 1;
+            int xStepStraight = 1;
+            int xStepDiagonal = 1;
+            // yStepStraight is 0, so negating it changes nothing; only yStepDiagonal carries the y
+            // direction.
+            int yStepStraight = 0;
+            int yStepDiagonal = 1;
 
             if (x1 > x2)
             {
-                sgnInc1 = -sgnInc1;
-                sgnInc2 = -sgnInc2;
+                xStepStraight = -xStepStraight;
+                xStepDiagonal = -xStepDiagonal;
             }
             if (y1 > y2)
             {
-                sgn2 = -sgn2;
-                sgn3 = -sgn3;
+                yStepStraight = -yStepStraight;
+                yStepDiagonal = -yStepDiagonal;
             }
 
-            DrawLine(steps, k, Xinc, Yinc, sgnInc1, sgnInc2, sgn2, sgn3, minValue, maxValue, x1, y1);
+            DrawLine(steps, k, kIncStraight, kIncDiagonal, xStepStraight, xStepDiagonal, yStepStraight, yStepDiagonal, minValue, maxValue, x1, y1);
         }
         else
         {
             steps = Dy + 1;
             k = (Dx << 1) - Dy;
-            Xinc = Dx << 1;
-            Yinc = (Dx - Dy) << 1;
+            kIncStraight = Dx << 1;
+            kIncDiagonal = (Dx - Dy) << 1;
 
-            int sgnInc1 = 0;
-            int sgnInc2 = 1;
-            int sgn2 = 1;
-            int sgn3 = 1;
+            int xStepStraight = 0;
+            int xStepDiagonal = 1;
+            int yStepStraight = 1;
+            int yStepDiagonal = 1;
 
             if (x1 > x2)
             {
-                sgnInc1 = -sgnInc1;
-                sgnInc2 = -sgnInc2;
+                xStepStraight = -xStepStraight;
+                xStepDiagonal = -xStepDiagonal;
             }
             if (y1 > y2)
             {
-                sgn2 = -sgn2;
-                sgn3 = -sgn3;
+                yStepStraight = -yStepStraight;
+                yStepDiagonal = -yStepDiagonal;
             }
 
-            DrawLine(steps, k, Xinc, Yinc, sgnInc1, sgnInc2, sgn2, sgn3, minValue, maxValue, x1, y1);
+            DrawLine(steps, k, kIncStraight, kIncDiagonal, xStepStraight, xStepDiagonal, yStepStraight, yStepDiagonal, minValue, maxValue, x1, y1);
         }
     }
 
-    void DrawLine(int steps, int k, int Xinc, int Yinc, int sgnInc1, int sgnInc2, int sgn2, int sgn3, UInt16 minValue, UInt16 maxValue, int x1, int y1)
+    void DrawLine(int steps, int k, int kIncStraight, int kIncDiagonal, int xStepStraight, int xStepDiagonal, int yStepStraight, int yStepDiagonal, UInt16 minValue, UInt16 maxValue, int x1, int y1)
     {
         for (var i = 1; i <= steps; ++i)
         {
@@ -559,15 +560,15 @@ public class Test2Coral : MonoBehaviour
 
             if (k < 0)
             {
-                k = k + Xinc;
-                x1 = x1 + sgnInc1;
-                y1 = y1 + sgn2;
+                k = k + kIncStraight;
+                x1 = x1 + xStepStraight;
+                y1 = y1 + yStepStraight;
             }
             else
             {
-                k = k + Yinc;
-                x1 = x1 + sgnInc2;
-                y1 = y1 + sgn3;
+                k = k + kIncDiagonal;
+                x1 = x1 + xStepDiagonal;
+                y1 = y1 + yStepDiagonal;
             }
         }
     }
