@@ -757,7 +757,7 @@ public class Test2Coral : MonoBehaviour
             }
             else
             {
-                int summary = 0;
+                int neighbourLayers = 0;
                 for (int j = 0; j < wanderOffsetCount; ++j)
                 {
                     int dlan = (dla + wanderOffsets[j]) & mapSizeSqMask;
@@ -766,14 +766,14 @@ public class Test2Coral : MonoBehaviour
                     if (layer > 0)
                     {
                         // The new value ORs the neighbour values together and adds 1. Neighbours 3
-                        // and 4 give 7 | 1 = 7 plus 1 = 8, so deeper growth moves along the
+                        // and 4 give 3 | 4 = 7, plus 1 = 8, so deeper growth moves along the
                         // palette.
-                        summary |= layer;
+                        neighbourLayers |= layer;
                     }
                 }
-                if (summary > 0)
+                if (neighbourLayers > 0)
                 {
-                    int layer = summary + 1;
+                    int layer = neighbourLayers + 1;
 
                     addCoral(dla, (UInt16)layer);
                     pixUpdateCount++;
